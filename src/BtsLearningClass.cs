@@ -72,7 +72,16 @@ namespace BeamTSE
     }
 
     static void Score(TimeSeriesContainer data) {
-
+      foreach (TimeSeries ts in data.GetAllSeries()) {
+        double naive = ts.Values.Skip(1).Select((v, i) => Math.Abs(v - ts.Values[i])).DefaultIfEmpty().Average();
+        foreach (ForecastSeries fs in ts.Forecasts.Values) {
+          var errors = fs.Fitted.Select((f, i) => Math.Abs(ts.Values[i] - f)).ToArray();
+          double mae = errors.Average();
+          fs.MAE = new List<double> { mae };
+          fs.MAPE = new List<double> { Enumerable.Range(0, errors.Length).Where(i => ts.Values[i] != 0).Select(i => 100 * errors[i] / Math.Abs(ts.Values[i])).DefaultIfEmpty(double.NaN).Average() };
+          fs.MASE = new List<double> { naive == 0 ? double.NaN : mae / naive };
+        }
+      }
     }
 
     static void Summaries(BtsLearningCls input) {
