@@ -129,10 +129,7 @@ namespace BeamTSE
 
     static void Serialize(TimeSeriesContainer data, string filename) {
       int cnt = 0;
-      FileStream fs = null;
-      if (filename != null) {
-        fs = new FileStream(filename, FileMode.Create);
-      }
+      using FileStream fs = filename != null ? new FileStream(filename, FileMode.Create) : null;
 
       foreach (TimeSeries ts in data.GetAllSeries()) {
         IModel model = ts.Model as IModel;
@@ -179,21 +176,18 @@ namespace BeamTSE
     /// </summary>
     static void Deserialize(TimeSeriesContainer data, string filename) {
       int cnt = 0;
-      FileStream fs = null;
-      if (filename != null && File.Exists(filename)) {
-        fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-      }
+      using FileStream fs = filename != null && File.Exists(filename) ? new FileStream(filename, FileMode.Open, FileAccess.Read) : null;
 
       foreach (TimeSeries ts in data.GetAllSeries()) {
 
         byte[] di = null;
         if (fs != null) {
           byte[] lenbytes = new byte[4];
-          fs.Read(lenbytes, 0, 4);
+          fs.ReadExactly(lenbytes, 0, 4);
           int length = BytesToInt(lenbytes);
 
           di = new byte[length];
-          fs.Read(di, 0, length);
+          fs.ReadExactly(di, 0, length);
         }
 
         if (ts.Original.ModelParams != null && ts.Original.ModelParams.Any()) {

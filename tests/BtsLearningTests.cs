@@ -53,6 +53,8 @@ public class BtsLearningTests {
     input.ForecastUpdate = true;
     BtsLearningClass.BtsLearningGetObject(input);
     Assert.Equal(trained, ts.ForecastValues);
+    input.Nodes[0].TsList.Add(Trend());
+    if (file != null) Assert.Throws<EndOfStreamException>(() => BtsLearningClass.BtsLearningGetObject(input));
     File.Delete("models.bin");
   }
 
