@@ -128,7 +128,6 @@ namespace BeamTSE
     }
 
     static void Serialize(TimeSeriesContainer data, string filename) {
-      int cnt = 0;
       using FileStream fs = filename != null ? new FileStream(filename, FileMode.Create) : null;
 
       foreach (TimeSeries ts in data.GetAllSeries()) {
@@ -147,7 +146,6 @@ namespace BeamTSE
         } else {
           throw new NullReferenceException("Model was null, please report this with the stack trace");
         }
-        cnt++;
       }
 
       if (fs != null) {
@@ -175,7 +173,6 @@ namespace BeamTSE
     /// 
     /// </summary>
     static void Deserialize(TimeSeriesContainer data, string filename) {
-      int cnt = 0;
       using FileStream fs = filename != null && File.Exists(filename) ? new FileStream(filename, FileMode.Open, FileAccess.Read) : null;
 
       foreach (TimeSeries ts in data.GetAllSeries()) {
@@ -197,7 +194,6 @@ namespace BeamTSE
         if (di != null) {
           ts.Model = BinarySerialization.Deserialize(di);
         }
-        cnt++;
       }
 
       if (fs != null) {
@@ -247,9 +243,7 @@ namespace BeamTSE
 
       foreach (TimeSeries ts in container.GetAllSeries()) {
         ForecastSeries fs = ts.GetForecast(key);
-        double[] aux = fs.Forecasted.ToArray();
-
-        ts.Original.ForecastValues = aux;
+        ts.Original.ForecastValues = fs.Forecasted.ToArray();
 
         IModel selectedModel = ts.Model as IModel;
 
@@ -292,7 +286,7 @@ namespace BeamTSE
           ts.Original.Outliers = ts.Outliers;
         }
 
-        var idxs = ModelInfo.ActiveExternalCovariates(ts.Model as IModel);
+        var idxs = ModelInfo.ActiveExternalCovariates(selectedModel);
         if (idxs != null) {
           var importantCovariates = ts.Covariates.Zip(idxs, (a, b) => {
             if (b) {
@@ -304,7 +298,7 @@ namespace BeamTSE
           ts.Original.CovariatesID = importantCovariates.ToDictionary(a => (short)a.MasterID, b => b.ID);
         }
         if (writeModelInfo) {
-          ts.Original.ModelInfo = ModelInfo.GetModelInfo(ts.Model as IModel);
+          ts.Original.ModelInfo = ModelInfo.GetModelInfo(selectedModel);
         }
       }
     }
