@@ -206,8 +206,8 @@ namespace BeamTSE
       bool writeMAPE = writeAll;
       bool writeMAE = writeAll;
       bool writeMASE = writeAll;
-      bool writeCNFup = writeAll;
-      bool writeCNFdown = writeAll;
+      bool writeLowerInterval = writeAll;
+      bool writeUpperInterval = writeAll;
       bool writeModelInfo = writeAll;
       bool writeOutliers = writeAll;
       bool writeTStype = writeAll;
@@ -215,10 +215,10 @@ namespace BeamTSE
       foreach (BeamWriteToEnum items in container.Original.EnabledOutputs) {
         switch (items) {
           case BeamWriteToEnum.ForecastUpperInterval:
-            writeCNFdown = true;
+            writeUpperInterval = true;
             break;
           case BeamWriteToEnum.ForecastLowerInterval:
-            writeCNFup = true;
+            writeLowerInterval = true;
             break;
           case BeamWriteToEnum.TsType:
             writeTStype = true;
@@ -249,12 +249,12 @@ namespace BeamTSE
 
         ts.Original.Warnings = (byte)selectedModel.Warnings;
 
-        if (writeCNFdown || writeCNFup) {
+        if (writeUpperInterval || writeLowerInterval) {
           var aux2 = fs.LowerConfidence.ToArray();
-          if (writeCNFup) {
+          if (writeLowerInterval) {
             ts.Original.IntervalLowerValues = aux2;
           }
-          if (writeCNFdown) {
+          if (writeUpperInterval) {
             if (fs.LowerConfidence == fs.UpperConfidence) {
               ts.Original.IntervalUpperValues = aux2;
             } else {
