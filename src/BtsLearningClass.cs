@@ -37,14 +37,14 @@ namespace BeamTSE
 
       var TSC = new TimeSeriesContainer(input, 0);
 
-      IForecastHierarchical t = null;
+      IForecastHierarchical forecaster = null;
       switch (input.ReconciliationNodeID) {
-        case 1: t = new TopDownForecast(); break;
+        case 1: forecaster = new TopDownForecast(); break;
         default:
           if (input.ReconciliationNodeID == input.Nodes.Count && TSC.IsLine()) {
-            t = new BottomUpForecast();
+            forecaster = new BottomUpForecast();
           } else {
-            t = new IndividualForecast();
+            forecaster = new IndividualForecast();
           }
           break;
       }
@@ -52,17 +52,17 @@ namespace BeamTSE
       double cnpct = input.Nodes.First().ConfidencePct / 100.0;
 
       if (!input.ForecastUpdate) {
-        t.Train(TSC, input.PeriodsNrForecast, true);
+        forecaster.Train(TSC, input.PeriodsNrForecast, true);
         Serialize(TSC, input.ModelSerializationPathFileName);
-        t.Forecast(TSC, input.PeriodsNrForecast, cnpct, TimeSeriesFilters.EMPTY,
+        forecaster.Forecast(TSC, input.PeriodsNrForecast, cnpct, TimeSeriesFilters.EMPTY,
                    CovariatesFilters.Skip(input.PeriodsNrObserved));
       } else {
         Deserialize(TSC, input.ModelSerializationPathFileName);
-        t.Forecast(TSC, input.PeriodsNrForecast, cnpct);
+        forecaster.Forecast(TSC, input.PeriodsNrForecast, cnpct);
       }
 
       Score(TSC);
-      WriteBack(TSC, t.SeriesID);
+      WriteBack(TSC, forecaster.SeriesID);
 
       Summaries(input);
 
@@ -114,12 +114,12 @@ namespace BeamTSE
 
           if (ts.CovariatesID != null) {
             foreach (var cov in ts.CovariatesID) {
-              double currentChi = 0.0;
+              double usage = 0.0;
               if (node.CovariateUsage.ContainsKey(cov.Key)) {
-                currentChi = node.CovariateUsage[cov.Key];
+                usage = node.CovariateUsage[cov.Key];
               }
-              currentChi += share;
-              node.CovariateUsage[cov.Key] = currentChi;
+              usage += share;
+              node.CovariateUsage[cov.Key] = usage;
             }
           }
         }
@@ -177,22 +177,22 @@ namespace BeamTSE
 
       foreach (TimeSeries ts in data.GetAllSeries()) {
 
-        byte[] di = null;
+        byte[] modelBytes = null;
         if (fs != null) {
           byte[] lenbytes = new byte[4];
           fs.ReadExactly(lenbytes, 0, 4);
           int length = BytesToInt(lenbytes);
 
-          di = new byte[length];
-          fs.ReadExactly(di, 0, length);
+          modelBytes = new byte[length];
+          fs.ReadExactly(modelBytes, 0, length);
         }
 
         if (ts.Original.ModelParams != null && ts.Original.ModelParams.Any()) {
-          di = ts.Original.ModelParams;
+          modelBytes = ts.Original.ModelParams;
         }
 
-        if (di != null) {
-          ts.Model = BinarySerialization.Deserialize(di);
+        if (modelBytes != null) {
+          ts.Model = BinarySerialization.Deserialize(modelBytes);
         }
       }
 
