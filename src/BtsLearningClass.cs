@@ -147,10 +147,6 @@ namespace BeamTSE
           throw new NullReferenceException("Model was null, please report this with the stack trace");
         }
       }
-
-      if (fs != null) {
-        fs.Close();
-      }
     }
 
     static byte[] IntToBytes(int value) {
@@ -194,10 +190,6 @@ namespace BeamTSE
         if (modelBytes != null) {
           ts.Model = BinarySerialization.Deserialize(modelBytes);
         }
-      }
-
-      if (fs != null) {
-        fs.Close();
       }
     }
 
